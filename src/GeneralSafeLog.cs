@@ -124,9 +124,8 @@ namespace Torvoza.Kingshop.Safe
 
             if (address.LastIndexOf('[') > 0)
             {
-                // The kept suffix starts at '[' but stops one short of the end, so the final
-                // character is dropped from the output.
-                hidePwd = address.Substring(address.LastIndexOf('['), length - address.LastIndexOf('[') - 1);
+                // The kept suffix runs from the last '[' to the end.
+                hidePwd = address.Substring(address.LastIndexOf('['), length - address.LastIndexOf('['));
                 length = address.Substring(0, address.LastIndexOf('[')).Length;
             }
             //去掉地址中门牌号

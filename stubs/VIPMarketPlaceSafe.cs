@@ -1,0 +1,110 @@
+// Stand-in for VIP market place's decryption service and its client (Torvoza.Kingshop.Api.VIPMarketPlaceSafe).
+// Nothing is sent anywhere: its cipher is "VIPE:" + Base64 of the UTF-8 text, decrypted here.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+
+namespace Torvoza.Kingshop.Api.VIPMarketPlaceSafe
+{
+    public static class ApiEncryptClient
+    {
+        private const string _prefix = "VIPE:";
+
+        public static bool isEncryptData(string value)
+        {
+            return value != null && value.Length > _prefix.Length && value.StartsWith(_prefix);
+        }
+
+        /// <summary>
+        /// The plain text of a stand-in cipher; false for a value that is not one or does not decode.
+        /// </summary>
+        internal static bool TryDecrypt(string value, out string plain)
+        {
+            plain = null;
+            if (!isEncryptData(value))
+            {
+                return false;
+            }
+            try
+            {
+                plain = new UTF8Encoding(false, true).GetString(Convert.FromBase64String(value.Substring(_prefix.Length)));
+                return true;
+            }
+            catch (FormatException)
+            {
+                return false;
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
+        }
+    }
+
+    public class orderSensitiveInfo
+    {
+        public string orders_no { get; set; }
+        public string eorderid { get; set; }
+        public string receiver_name { get; set; }
+        public string receiver_mobile { get; set; }
+        public string receiver_telephone { get; set; }
+        public string receiver_address { get; set; }
+        public string KeyWordByText { get; set; }
+    }
+
+    public class OrderDecrypt
+    {
+        private readonly string _appKey;
+        private readonly string _appSecret;
+        private readonly string _serviceUrl;
+
+        public OrderDecrypt(string appKey, string appSecret, string serviceUrl)
+        {
+            _appKey = appKey;
+            _appSecret = appSecret;
+            _serviceUrl = serviceUrl;
+        }
+
+        /// <summary>
+        /// Each order's orders_no and eorderid with its sent fields decrypted; a field that does not
+        /// decrypt is named in KeyWordByText.
+        /// </summary>
+        public List<orderSensitiveInfo> DecryptValue(string sessionKey, List<orderSensitiveInfo> orders)
+        {
+            if (string.IsNullOrWhiteSpace(_appKey) || string.IsNullOrWhiteSpace(_appSecret) || string.IsNullOrWhiteSpace(_serviceUrl))
+            {
+                throw new InvalidOperationException("The app key, app secret and service URL of VIP market place must all be set.");
+            }
+            if (string.IsNullOrWhiteSpace(sessionKey))
+            {
+                throw new ArgumentException("No session key for the decryption.", nameof(sessionKey));
+            }
+            return orders.Select(order =>
+            {
+                List<string> failed = new List<string>();
+                Func<string, string, string> field = (name, cipher) =>
+                {
+                    if (cipher == null) return null;
+                    if (ApiEncryptClient.TryDecrypt(cipher, out string plain)) return plain;
+                    failed.Add(name);
+                    return null;
+                };
+                orderSensitiveInfo result = new orderSensitiveInfo
+                {
+                    orders_no = order.orders_no,
+                    eorderid = order.eorderid,
+                    receiver_name = field("receiver_name", order.receiver_name),
+                    receiver_mobile = field("receiver_mobile", order.receiver_mobile),
+                    receiver_telephone = field("receiver_telephone", order.receiver_telephone),
+                    receiver_address = field("receiver_address", order.receiver_address)
+                };
+                if (failed.Count > 0)
+                {
+                    result.KeyWordByText = "cannot decrypt " + string.Join(",", failed);
+                }
+                return result;
+            }).ToList();
+        }
+    }
+}
