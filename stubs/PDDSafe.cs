@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 
 namespace Torvoza.Kingshop.Api.PDDSafe
 {
@@ -21,28 +20,11 @@ namespace Torvoza.Kingshop.Api.PDDSafe
         }
 
         /// <summary>
-        /// The plain text of a stand-in cipher; false for a value that is not one or does not decode.
+        /// The plain text of a stand-in cipher; null for a value that is not one or does not decode.
         /// </summary>
-        internal static bool TryDecrypt(string value, out string plain)
+        internal static string Decrypt(string value)
         {
-            plain = null;
-            if (!isEncryptData(value))
-            {
-                return false;
-            }
-            try
-            {
-                plain = new UTF8Encoding(false, true).GetString(Convert.FromBase64String(value.Substring(1, value.Length - 2)));
-                return true;
-            }
-            catch (FormatException)
-            {
-                return false;
-            }
-            catch (ArgumentException)
-            {
-                return false;
-            }
+            return isEncryptData(value) ? StandInCipher.Decode(value.Substring(1, value.Length - 2)) : null;
         }
     }
 
@@ -139,7 +121,8 @@ namespace Torvoza.Kingshop.Api.PDDSafe
                     return response;
                 }
             }
-            if (!ApiEncryptClient.TryDecrypt(request.EncrypeValue, out string plain))
+            string plain = ApiEncryptClient.Decrypt(request.EncrypeValue);
+            if (plain == null)
             {
                 response.error_code = "50002";
                 response.error_msg = "cannot decrypt the value of order " + request.order_sn;
@@ -176,10 +159,9 @@ namespace Torvoza.Kingshop.Api.PDDSafe
                 List<string> failed = new List<string>();
                 Func<string, string, string> field = (name, cipher) =>
                 {
-                    if (cipher == null) return null;
-                    if (ApiEncryptClient.TryDecrypt(cipher, out string plain)) return answer(plain);
-                    failed.Add(name);
-                    return null;
+                    string plain = cipher == null ? null : ApiEncryptClient.Decrypt(cipher);
+                    if (cipher != null && plain == null) failed.Add(name);
+                    return plain == null ? null : answer(plain);
                 };
                 orderSensitiveInfo result = new orderSensitiveInfo
                 {

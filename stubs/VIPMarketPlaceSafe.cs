@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 
 namespace Torvoza.Kingshop.Api.VIPMarketPlaceSafe
 {
@@ -17,28 +16,11 @@ namespace Torvoza.Kingshop.Api.VIPMarketPlaceSafe
         }
 
         /// <summary>
-        /// The plain text of a stand-in cipher; false for a value that is not one or does not decode.
+        /// The plain text of a stand-in cipher; null for a value that is not one or does not decode.
         /// </summary>
-        internal static bool TryDecrypt(string value, out string plain)
+        internal static string Decrypt(string value)
         {
-            plain = null;
-            if (!isEncryptData(value))
-            {
-                return false;
-            }
-            try
-            {
-                plain = new UTF8Encoding(false, true).GetString(Convert.FromBase64String(value.Substring(_prefix.Length)));
-                return true;
-            }
-            catch (FormatException)
-            {
-                return false;
-            }
-            catch (ArgumentException)
-            {
-                return false;
-            }
+            return isEncryptData(value) ? StandInCipher.Decode(value.Substring(_prefix.Length)) : null;
         }
     }
 
@@ -85,10 +67,9 @@ namespace Torvoza.Kingshop.Api.VIPMarketPlaceSafe
                 List<string> failed = new List<string>();
                 Func<string, string, string> field = (name, cipher) =>
                 {
-                    if (cipher == null) return null;
-                    if (ApiEncryptClient.TryDecrypt(cipher, out string plain)) return plain;
-                    failed.Add(name);
-                    return null;
+                    string plain = cipher == null ? null : ApiEncryptClient.Decrypt(cipher);
+                    if (cipher != null && plain == null) failed.Add(name);
+                    return plain;
                 };
                 orderSensitiveInfo result = new orderSensitiveInfo
                 {
