@@ -156,27 +156,17 @@ namespace Torvoza.Kingshop.Api.PDDSafe
             }
             return orders.Select(order =>
             {
-                List<string> failed = new List<string>();
-                Func<string, string, string> field = (name, cipher) =>
-                {
-                    string plain = cipher == null ? null : ApiEncryptClient.Decrypt(cipher);
-                    if (cipher != null && plain == null) failed.Add(name);
-                    return plain == null ? null : answer(plain);
-                };
-                orderSensitiveInfo result = new orderSensitiveInfo
+                string[] plain = StandInCipher.DecryptReceiver(a => ApiEncryptClient.Decrypt(a) is string text ? answer(text) : null, out string failure, order.receiver_name, order.receiver_mobile, order.receiver_telephone, order.receiver_address);
+                return new orderSensitiveInfo
                 {
                     orders_no = order.orders_no,
                     eorderid = order.eorderid,
-                    receiver_name = field("receiver_name", order.receiver_name),
-                    receiver_mobile = field("receiver_mobile", order.receiver_mobile),
-                    receiver_telephone = field("receiver_telephone", order.receiver_telephone),
-                    receiver_address = field("receiver_address", order.receiver_address)
+                    receiver_name = plain[0],
+                    receiver_mobile = plain[1],
+                    receiver_telephone = plain[2],
+                    receiver_address = plain[3],
+                    KeyWordByText = failure
                 };
-                if (failed.Count > 0)
-                {
-                    result.KeyWordByText = "cannot decrypt " + string.Join(",", failed);
-                }
-                return result;
             }).ToList();
         }
 
