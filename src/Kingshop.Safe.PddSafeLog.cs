@@ -346,7 +346,7 @@ namespace Torvoza.Kingshop.Safe
                     // first response is used.
                     if (GetPddVerificationCode(strParamRealUserId, pddOrderDecryptResponse.risk_info.verify_auth_token, ref pddAccessToken))
                     {
-                        if (!string.IsNullOrWhiteSpace(pddAccessToken.VerifyAuthToken))
+                        if (!string.IsNullOrWhiteSpace(pddAccessToken?.VerifyAuthToken))
                         {
                             // The cache entry for this shop is updated rather than duplicated. A
                             // new entry is added only when none exists.
