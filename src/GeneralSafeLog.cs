@@ -52,7 +52,7 @@ namespace Torvoza.Kingshop.Safe
         /// <returns></returns>
         public static string HideMobile(string mobile)
         {
-            mobile = mobile.Trim();
+            mobile = mobile?.Trim();
             // Values shorter than 8 characters are shown unmasked.
             if (string.IsNullOrWhiteSpace(mobile) || mobile.Length < 8)
                 return mobile;
@@ -86,7 +86,7 @@ namespace Torvoza.Kingshop.Safe
         /// <returns></returns>
         public static string HideName(string name)
         {
-            name = name.Trim();
+            name = name?.Trim();
             if (string.IsNullOrWhiteSpace(name) || name.Length < 2)
                 return name;
 

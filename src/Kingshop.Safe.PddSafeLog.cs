@@ -102,7 +102,7 @@ namespace Torvoza.Kingshop.Safe
         /// </summary>
         public static string HideMobile(string mobile)
         {
-            mobile = mobile.Trim();
+            mobile = mobile?.Trim();
             if (string.IsNullOrWhiteSpace(mobile) || mobile.Length < 8)
             {
                 return mobile;
@@ -156,7 +156,7 @@ namespace Torvoza.Kingshop.Safe
         /// </summary>
         public static string HideName(string name)
         {
-            name = name.Trim();
+            name = name?.Trim();
             if (string.IsNullOrWhiteSpace(name))
             {
                 return name;
@@ -188,7 +188,7 @@ namespace Torvoza.Kingshop.Safe
         /// </summary>
         public static string HideAddress(string address)
         {
-            address = address.Trim();
+            address = address?.Trim();
             if (string.IsNullOrWhiteSpace(address))
             {
                 return address;

@@ -56,9 +56,7 @@ namespace Torvoza.Kingshop.Safe
         /// <returns></returns>
         public static string HideMobile(string mobile)
         {
-            // Trim runs before the null check, so a null mobile throws here rather than being
-            // returned.
-            mobile = mobile.Trim();
+            mobile = mobile?.Trim();
             // Values shorter than 8 characters are shown unmasked.
             if (string.IsNullOrWhiteSpace(mobile) || mobile.Length < 8)
                 return mobile;
@@ -78,7 +76,7 @@ namespace Torvoza.Kingshop.Safe
         /// <returns></returns>
         public static string HideName(string name)
         {
-            name = name.Trim();
+            name = name?.Trim();
             // A single character is returned as is, so one-character names stay visible.
             if (string.IsNullOrWhiteSpace(name) || name.Length < 2)
                 return name;
@@ -102,7 +100,7 @@ namespace Torvoza.Kingshop.Safe
         /// <returns></returns>
         public static string HideAddress(string address)
         {
-            // Unlike HideMobile and HideName, blank or null input is returned here before Trim.
+            // Blank or null input is returned here before Trim.
             if (string.IsNullOrWhiteSpace(address)) return address;
 
             address = address.Trim();

@@ -73,7 +73,7 @@ namespace Torvoza.Kingshop.Safe
         /// <returns></returns>
         public static string HideMobile(string mobile)
         {
-            mobile = mobile.Trim();
+            mobile = mobile?.Trim();
             // Values shorter than 8 characters are shown unmasked.
             if (string.IsNullOrWhiteSpace(mobile) || mobile.Length < 8)
                 return mobile;
@@ -94,7 +94,7 @@ namespace Torvoza.Kingshop.Safe
         /// <returns></returns>
         public static string HideName(string name)
         {
-            name = name.Trim();
+            name = name?.Trim();
             if (string.IsNullOrWhiteSpace(name) || name.Length < 2)
                 return name;
 
@@ -110,7 +110,7 @@ namespace Torvoza.Kingshop.Safe
         /// <returns></returns>
         public static string HideAddress(string address)
         {
-            // There is no null check, so a null address throws on Trim.
+            if (address == null) return address;
             address = address.Trim();
             int nLength = address.Length;
             if (address.Length < 4)

@@ -56,7 +56,7 @@ namespace Torvoza.Kingshop.Safe
         /// <returns></returns>
         public static string HideMobile(string mobile)
         {
-            mobile = mobile.Trim();
+            mobile = mobile?.Trim();
             // The threshold here is 5, lower than the 8 used by the other marketplaces.
             if (string.IsNullOrWhiteSpace(mobile) || mobile.Length < 5)
                 return mobile;
@@ -90,7 +90,7 @@ namespace Torvoza.Kingshop.Safe
         /// <returns></returns>
         public static string HideName(string name)
         {
-            name = name.Trim();
+            name = name?.Trim();
             if (string.IsNullOrWhiteSpace(name) || name.Length < 2)
                 return name;
 

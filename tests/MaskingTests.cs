@@ -19,6 +19,7 @@ namespace Torvoza.Kingshop.Safe.Tests
             Assert.Equal("张*丰[6WPJ]", GeneralSafeLog.HideName("张三丰[6WPJ]"));
             Assert.Equal("*京市朝阳区建国路***", GeneralSafeLog.HideValue("ReceiverAddress", "北京市朝阳区建国路88号"));
             Assert.Equal("13812345678", GeneralSafeLog.HideValue("BuyerMemo", "13812345678"));
+            Assert.All(new[] { "ReceiverMobile", "ReceiverName", "ReceiverAddress" }, module => Assert.Null(GeneralSafeLog.HideValue(module, null)));
         }
 
         [Fact]
@@ -42,6 +43,7 @@ namespace Torvoza.Kingshop.Safe.Tests
             Assert.Equal("北京市朝阳区建国路***[6WPJ]", PddSafeLog.HideAddress("北京市朝阳区建国路88号[6WPJ]"));
             Assert.Equal("*", PddSafeLog.HideAddress("京"));
             Assert.Equal("张三丰", PddSafeLog.HideValue("BuyerNo", "张三丰"));
+            Assert.All(new[] { "ReceiverMobile", "ReceiverName", "ReceiverAddress" }, module => Assert.Null(PddSafeLog.HideValue(module, null)));
         }
 
         [Fact]
@@ -55,6 +57,7 @@ namespace Torvoza.Kingshop.Safe.Tests
             Assert.Equal("广东省深圳市南山" + new string('*', 24), VIPMarketPlaceSafeLog.HideAddress("广东省深圳市南山区科技园南区高新南一道飞亚达大厦十八楼一八零八室"));
             Assert.Equal("北京市", VIPMarketPlaceSafeLog.HideAddress("北京市"));
             Assert.Equal("张三丰", VIPMarketPlaceSafeLog.HideValue("BuyerNo", "张三丰"));
+            Assert.All(new[] { "ReceiverMobile", "ReceiverName", "ReceiverAddress" }, module => Assert.Null(VIPMarketPlaceSafeLog.HideValue(module, null)));
         }
 
         [Fact]
@@ -66,6 +69,7 @@ namespace Torvoza.Kingshop.Safe.Tests
             Assert.Equal("张", KuaiShouSafeLog.HideName("张"));
             Assert.Equal("*京市朝阳区建国路***", KuaiShouSafeLog.HideValue("ReceiverAddress", "北京市朝阳区建国路88号"));
             Assert.Equal("张三丰", KuaiShouSafeLog.HideValue("BuyerNo", "张三丰"));
+            Assert.All(new[] { "ReceiverMobile", "ReceiverName", "ReceiverAddress" }, module => Assert.Null(KuaiShouSafeLog.HideValue(module, null)));
         }
 
         [Fact]
@@ -79,6 +83,7 @@ namespace Torvoza.Kingshop.Safe.Tests
             Assert.Equal("张", XiaoDianSafeLog.HideName("张"));
             Assert.Equal("朝阳区**号[6WPJ!2]", XiaoDianSafeLog.HideValue("ReceiverAddress", "朝阳区88号[6WPJ!2]"));
             Assert.Equal("张三丰", XiaoDianSafeLog.HideValue("BuyerNo", "张三丰"));
+            Assert.All(new[] { "ReceiverMobile", "ReceiverName", "ReceiverAddress" }, module => Assert.Null(XiaoDianSafeLog.HideValue(module, null)));
         }
 
         [Fact]
