@@ -137,13 +137,13 @@ namespace Torvoza.Kingshop.Safe
             else
             {
                 // Without a pattern match, seven characters are masked, ending two places before
-                // the last '#' or, with no '#', two places before the end. Example: "13812345678"
-                // (length 11) masks indices 8 down to 2, giving "13*******78".
+                // the last '#' when it is at index 8 or later, or else two places before the end.
+                // Example: "13812345678" (length 11) masks indices 8 down to 2, giving "13*******78".
                 int index = mobile.LastIndexOf('#');
                 for (int i = 0; i < 7; i++)
                 {
-                    //星号处，如果有#则取#，否则取整个长度
-                    arrMb[(index > 0 ? index : mobile.Length) - 2 - i] = '*';
+                    //星号处，如果#前放得下七个星号则取#，否则取整个长度
+                    arrMb[(index > 7 ? index : mobile.Length) - 2 - i] = '*';
                 }
             }
 

@@ -36,6 +36,7 @@ namespace Torvoza.Kingshop.Safe.Tests
             Assert.Equal("$13812****78$#1234#", PddSafeLog.HideValue("ReceiverPhone", "$13812345678$#1234#"));
             Assert.Equal("0*******8#123", PddSafeLog.HideMobile("012345678#123"));
             Assert.Equal("1234567", PddSafeLog.HideMobile("1234567"));
+            Assert.Equal("*******8", PddSafeLog.HideMobile("12#45678"));
             Assert.Equal("*", PddSafeLog.HideName("张"));
             Assert.Equal("张*", PddSafeLog.HideValue("ReceiverName", "张三"));
             Assert.Equal("张*丰[6WPJ]", PddSafeLog.HideName("张三丰[6WPJ]"));
