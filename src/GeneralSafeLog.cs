@@ -58,12 +58,13 @@ namespace Torvoza.Kingshop.Safe
                 return mobile;
 
             char[] charMobile = mobile.ToCharArray();
-            // IsMatch is unanchored; for an 11-digit number followed by '-' or '#' and 4 digits,
-            // positions 3 to 6 are masked: 13812345678-1234 becomes 138****5678-1234.
+            // For an 11-digit number followed by '-' or '#' and 4 digits, anywhere in the text,
+            // positions 3 to 6 of the number are masked: 13812345678-1234 becomes 138****5678-1234.
             string regex = "(1[0-9]{10})" + @"(-|#)([0-9]{4})";//电话加密 111xxxx-2222
-            if (Regex.IsMatch(mobile, regex))
+            Match match = Regex.Match(mobile, regex);
+            if (match.Success)
             {
-                for (int i = 3; i < 7; i++)
+                for (int i = match.Index + 3; i < match.Index + 7; i++)
                 {
                     charMobile[i] = '*';
                 }

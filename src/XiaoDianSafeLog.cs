@@ -63,12 +63,12 @@ namespace Torvoza.Kingshop.Safe
 
             char[] charMobile = mobile.ToCharArray();
             string regex = "(1[0-9]{10})-([0-9]{4})";//电话加密 111xxxx-2222
-            // IsMatch is unanchored, so the pattern may match anywhere inside the text, not only
-            // at its start.
-            if (Regex.IsMatch(mobile, regex))
+            // The pattern may match anywhere inside the text, not only at its start.
+            Match match = Regex.Match(mobile, regex);
+            if (match.Success)
             {
-                // Masks fixed positions 2 to 8, e.g. 13812345678-1234 becomes 13*******78-1234.
-                for (int i = 2; i < 9; i++)
+                // Masks positions 2 to 8 of the number, e.g. 13812345678-1234 becomes 13*******78-1234.
+                for (int i = match.Index + 2; i < match.Index + 9; i++)
                 {
                     charMobile[i] = '*';
                 }
